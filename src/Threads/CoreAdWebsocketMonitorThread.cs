@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using PelviVan.Base;
+using PelviVan.Lib;
+using PelviVan.Threads.Websockets;
+
+namespace PelviVan.Threads
+{
+    public class CoreAdWebsocketMonitorThread : BaseServiceThread
+    {
+        public Dictionary<String, BaseServiceThread> Threads;
+
+        public CoreAdWebsocketMonitorThread() {
+            Threads = new Dictionary<String, BaseServiceThread>();
+        }
+
+        public override void Run() {
+            do {
+                foreach (var adAgent in Common.AdAgents.Values) {
+                    // Only a missing or dead thread is recreated, so each agent has at most one
+                    // live connection thread.
+                    if (Threads.ContainsKey(adAgent.Name) && Threads[adAgent.Name].IsAlive()) continue;
+
+                    // A failed start is logged and retried on the next 10 second pass.
+                    try {
+                        Threads[adAgent.Name] = new CoreAdWebsocketThread(adAgent);
+                        Threads[adAgent.Name].Start();
+                    }
+                    catch (Exception exception) {
+                        Common.Logger.FromException(exception, Logger.LogLevel.Error);
+                    }
+                }
+            } while (!Stop.WaitOne(10000));
+        }
+
+        /// <summary>
+        /// Signals the loop to end after its current pass, then stops each connection thread.
+        /// </summary>
+        public void StopExecution() {
+            Stop.Set();
+
+            // Loops through all running Ad threads
+            foreach (var thread in Threads) {
+                thread.Value.StopExecution();
+            }
+        }
+    }
+}
