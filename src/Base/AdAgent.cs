@@ -201,7 +201,7 @@ namespace PelviVan.Base
             var currentLogon = userLogon;
             using (HostingEnvironment.Impersonate())
             {
-                using (PrincipalContext pc = new PrincipalContext(ContextType.Domain, HostFromUri((string) Config["server_url"]), null, ContextOptions.Negotiate, Config["base_dn"], Config["username"], LdapPassword))
+                using (PrincipalContext pc = new PrincipalContext(ContextType.Domain, HostFromUri((string) Config["server_url"]), Config["base_dn"], ContextOptions.Negotiate, Config["username"], LdapPassword))
                 {
                     valid = pc.ValidateCredentials(userLogon, password, ContextOptions.Negotiate);
                     if (!valid)
@@ -413,7 +413,7 @@ namespace PelviVan.Base
                 var jsonResp = responseReader.ReadToEnd();
                 if (JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(jsonResp)["status"])
                 {
-                    var chunks = MoreEnumerable.Partition(toDelete, 50);
+                    var chunks = MoreEnumerable.Batch(toDelete, 50);
                     foreach (var chunk in chunks)
                     {
                         var users = chunk.ToList();
@@ -539,7 +539,7 @@ namespace PelviVan.Base
             {
                 // Changed users are posted 20 per request. A failure only marks that request's
                 // users as failed.
-                var chunks = users.Partition(20).Select(c => c.ToDictionary(v => v.Key, v => v.Value)).ToList();
+                var chunks = users.Batch(20).Select(c => c.ToDictionary(v => v.Key, v => v.Value)).ToList();
                 foreach (var chunk in chunks)
                 {
                     failed.AddRange(SendChunk(chunk));

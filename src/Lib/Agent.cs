@@ -20,7 +20,7 @@ namespace PelviVan.Lib
         protected DateTime ConfigUpdated;
         [JsonIgnore]
         private string _daldatorUrl;
-        public Dictionary<string, object> Config;
+        public Dictionary<string, dynamic> Config;
         public string Token { get; set; }
         public string Name { get; set; }
 
@@ -102,7 +102,7 @@ namespace PelviVan.Lib
             return $"ws{thqHostParts[0]}://auth.{host}";
         }
 
-        public Dictionary<string, object> GetConfig()
+        public Dictionary<string, dynamic> GetConfig()
         {
             // A fetched config is reused for up to ConfigTimeout (one minute).
             if (Config != null && DateTime.Now - ConfigUpdated <= ConfigTimeout)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using PelviVan.Base;
 using PelviVan.Lib;
+using Logger = PelviVan.Lib.Logger;
 using PelviVan.Threads.Websockets;
 
 namespace PelviVan.Threads

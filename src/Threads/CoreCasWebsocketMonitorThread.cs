@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using PelviVan.Base;
 using PelviVan.Lib;
+using Logger = PelviVan.Lib.Logger;
 using PelviVan.Threads.Websockets;
 
 namespace PelviVan.Threads

@@ -4,6 +4,7 @@ using System.Web;
 using Newtonsoft.Json;
 using PelviVan.Base;
 using PelviVan.Lib;
+using Logger = PelviVan.Lib.Logger;
 
 namespace PelviVan.Threads.Websockets
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Web;
 using PelviVan.Base;
-using PelviVan.Base.Common;
+using static PelviVan.Base.Common;
 using PelviVan.Lib;
 
 namespace PelviVan.Threads.Websockets

@@ -1,0 +1,10 @@
+namespace PelviVan.Lib.Logger
+{
+    public enum LogLevel
+    {
+        Verbose,
+        Info,
+        Warning,
+        Error
+    }
+}
