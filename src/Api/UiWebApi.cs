@@ -16,6 +16,9 @@ namespace PelviVan.Api
         {
             var config = new HttpConfiguration();
             config.MapHttpAttributeRoutes();
+            // Bound agents are not validated: walking their properties reads FullLogging, which
+            // fetches the config.
+            config.Services.Clear(typeof(System.Web.Http.Validation.ModelValidatorProvider));
             app.UseWebApi(config);
         }
     }

@@ -64,7 +64,7 @@ namespace PelviVan.Lib
                     {
                         throw new ApplicationException("Empty response from DaldaTor server!");
                     }
-                    var responseReader = new StreamReader(responseStream);
+                    using (var responseReader = new StreamReader(responseStream))
                     return responseReader.ReadToEnd();
                 }
                 var response =  client.UploadString(url, method, data);
