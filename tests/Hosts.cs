@@ -1,12 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using PelviVan.Base;
-using PelviVan.Threads.Websockets;
 using Xunit;
 
 namespace PelviVan.Tests
@@ -99,8 +99,15 @@ namespace PelviVan.Tests
     {
         public static NewStart In(string folder)
         {
+            if (System.IO.Directory.Exists(folder))
+            {
+                System.IO.Directory.Delete(folder, true);
+            }
             System.IO.Directory.CreateDirectory(folder);
-            foreach (var file in System.IO.Directory.GetFiles(Path.GetDirectoryName(Common.GetAssemblyPath())))
+            // Mono shadow-copies each assembly to a folder of its own, and the database lies beside
+            // the program's copy.
+            var database = Common.GetAssemblyPath().Replace(".exe", ".db");
+            foreach (var file in System.IO.Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Append(database))
             {
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
             }
@@ -121,9 +128,17 @@ namespace PelviVan.Tests
             return Common.CasAgents.ContainsKey(name);
         }
 
-        public void Connect(string token)
+        public void Update(string channel)
         {
-            new CoreAdWebsocketThread(new AdAgent { Token = token, DaldatorUrl = Hosts.Core }).Start();
+            // On this domain's own thread: Mono may run websocket-sharp's callbacks in another one.
+            if (channel == "staging")
+            {
+                Common.SwitchBinaryToStaging();
+            }
+            else
+            {
+                Common.SwitchBinaryToProduction();
+            }
         }
 
         public string Channel()
