@@ -92,6 +92,8 @@ namespace PelviVan.Tests
             var agent = AddAgent("websocket", "ad2");
             Eventually(() => (bool)Json("GET", $"{Core}/control/ad2/")["connected"] && agent.LastSynced != default);
 
+            // An unknown type gets no answer, and the connection stays for the next command.
+            Assert.Equal(System.Net.HttpStatusCode.GatewayTimeout, Send("POST", $"{Core}/control/ad2/", new { type = "unknown", data = new { } }).StatusCode);
             var status = Json("POST", $"{Core}/control/ad2/", new { type = "status", data = new { } });
             Assert.Equal("status", (string)status["type"]);
             Assert.True((bool)status["data"]["status"]);
