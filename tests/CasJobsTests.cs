@@ -32,9 +32,8 @@ namespace PelviVan.Tests
         {
             AddAgent();
             Json("DELETE", $"{Core}/control/cas1/");
-            // The first event that finds the CAS subscription open is the one to arrive.
-            Eventually(() => (int)Json("POST", $"{Cas}/control/events", new { id = "first" })["sent"] > 0);
-            Eventually(() => CoreHolds("first"));
+            // Sent again until the agent's CAS subscription is open and relays it.
+            Eventually(() => Json("POST", $"{Cas}/control/events", new { id = "first" }) != null && CoreHolds("first"));
 
             Json("POST", $"{Core}/control/cas1/refuse/", new { refuse = true });
             Json("POST", $"{Cas}/control/events", new { id = "queued" });
