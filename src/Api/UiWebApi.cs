@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Http;
@@ -48,7 +49,7 @@ namespace PelviVan.Api
         [HttpPut, Route("ad/{name}")]
         public IHttpActionResult ChangeAdAgent(string name, AdAgent changed)
         {
-            return WithAdAgent(name, adAgent =>
+            return WithAgent(Common.AdAgents, name, adAgent =>
             {
                 adAgent.Update(changed);
                 // The table is named from the token, which may have changed.
@@ -60,7 +61,7 @@ namespace PelviVan.Api
         [HttpDelete, Route("ad/{name}")]
         public IHttpActionResult RemoveAdAgent(string name)
         {
-            return WithAdAgent(name, adAgent =>
+            return WithAgent(Common.AdAgents, name, adAgent =>
             {
                 adAgent.DropStore();
                 Common.AdAgents.TryRemove(name, out _);
@@ -72,7 +73,7 @@ namespace PelviVan.Api
         [HttpPost, Route("ad/{name}/sync")]
         public IHttpActionResult Sync(string name)
         {
-            return WithAdAgent(name, adAgent =>
+            return WithAgent(Common.AdAgents, name, adAgent =>
             {
                 adAgent.TriggerSync();
                 return adAgent.GetStatus();
@@ -82,7 +83,7 @@ namespace PelviVan.Api
         [HttpPost, Route("ad/{name}/force")]
         public IHttpActionResult Force(string name)
         {
-            return WithAdAgent(name, adAgent =>
+            return WithAgent(Common.AdAgents, name, adAgent =>
             {
                 adAgent.ForceSync();
                 return adAgent.GetStatus();
@@ -92,7 +93,7 @@ namespace PelviVan.Api
         [HttpPost, Route("ad/{name}/test")]
         public IHttpActionResult TestCredentials(string name, [FromBody] Dictionary<string, string> body)
         {
-            return WithAdAgent(name, adAgent => new Dictionary<string, bool>
+            return WithAgent(Common.AdAgents, name, adAgent => new Dictionary<string, bool>
             {
                 {"status", adAgent.TestCredentials(body != null && body.ContainsKey("password") ? body["password"] : null)}
             });
@@ -110,22 +111,22 @@ namespace PelviVan.Api
         [HttpDelete, Route("cas/{name}")]
         public IHttpActionResult RemoveCasAgent(string name)
         {
-            if (!Common.CasAgents.TryRemove(name, out var casAgent))
+            return WithAgent(Common.CasAgents, name, casAgent =>
             {
-                return NotFound();
-            }
-            casAgent.DropStore();
-            Common.SaveCasAgents();
-            return Ok(new Dictionary<string, string> { {"name", name} });
+                casAgent.DropStore();
+                Common.CasAgents.TryRemove(name, out _);
+                Common.SaveCasAgents();
+                return new Dictionary<string, string> { {"name", name} };
+            });
         }
 
-        private IHttpActionResult WithAdAgent(string name, Func<AdAgent, object> action)
+        private IHttpActionResult WithAgent<T>(ConcurrentDictionary<string, T> agents, string name, Func<T, object> action)
         {
-            if (!Common.AdAgents.TryGetValue(name, out var adAgent))
+            if (!agents.TryGetValue(name, out var agent))
             {
                 return NotFound();
             }
-            return Ok(action(adAgent));
+            return Ok(action(agent));
         }
     }
 }
