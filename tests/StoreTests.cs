@@ -19,13 +19,15 @@ namespace PelviVan.Tests
                 store.CreateUpdateUser(name, new User { md5 = name + "1" });
             }
             store.UpdateUserLogon("b", "b@corp.test");
+            // A changed hash keeps the logon that was recorded.
+            store.CreateUpdateUser("b", new User { md5 = "b2" });
             Assert.Equal("b@corp.test", store.GetUserLogon("b"));
 
             store.RemoveUsers(new[] { "a", "c" });
 
             var user = Assert.Single(store.GetUsers());
             Assert.Equal("b", user["name"]);
-            Assert.Equal("b1", user["md5"]);
+            Assert.Equal("b2", user["md5"]);
             store.UpdateSchema();
         }
 

@@ -207,7 +207,9 @@ namespace PelviVan.Base
                     if (!valid)
                     {
                         var de = UserPrincipal.FindByIdentity(pc, IdentityType.DistinguishedName, username);
-                        currentLogon = de.UserPrincipalName ?? de.SamAccountName;
+                        // A DN missing from the directory keeps the cached logon, so the attempt
+                        // simply fails.
+                        currentLogon = de?.UserPrincipalName ?? de?.SamAccountName ?? userLogon;
                         if (!userLogon.Equals(currentLogon))
                         {
                             _agentStore.UpdateUserLogon(username, currentLogon);
@@ -348,6 +350,8 @@ namespace PelviVan.Base
                         catch (Exception) { }
                     }
                 }
+                ds.Dispose();
+                de.Dispose();
                 // Per-group user lists are logged only in forced or debug runs.
                 if (Force || FullLogging)
                 {
@@ -388,6 +392,8 @@ namespace PelviVan.Base
                         }
                     }
                 }
+                ds.Dispose();
+                de.Dispose();
             }
             return users;
         }

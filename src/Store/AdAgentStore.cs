@@ -33,8 +33,8 @@ namespace PelviVan.Store
                     cmd.ExecuteNonQuery();
                 }
 
-                // The unique index on name makes the INSERT OR REPLACE in CreateUpdateUser replace
-                // the existing row for that name.
+                // The unique index on name is the conflict target of the upsert in
+                // CreateUpdateUser.
                 using (var cmd = new SQLiteCommand($"CREATE UNIQUE INDEX IF NOT EXISTS {_adAgent.GetTableName()}_pk ON {_adAgent.GetTableName()}(name)", con))
                 {
                     cmd.ExecuteNonQuery();
@@ -51,7 +51,7 @@ namespace PelviVan.Store
 
                 using (var cmd = new SQLiteCommand($"PRAGMA table_info({_adAgent.GetTableName()})", con))
                 {
-                    var reader = cmd.ExecuteReader();
+                    using (var reader = cmd.ExecuteReader())
                     while (reader.Read())
                     {
                         columns.Add((string)reader["name"]);
@@ -90,8 +90,7 @@ namespace PelviVan.Store
                 SQLiteConnection con = StoreManager.GetDbConnection();
                 using (var cmd = new SQLiteCommand($"SELECT * FROM {_adAgent.GetTableName()}", con))
                 {
-                    SQLiteDataReader reader = cmd.ExecuteReader();
-
+                    using (SQLiteDataReader reader = cmd.ExecuteReader())
                     while (reader.Read())
                     {
                         // logon may be NULL, and DBNull.ToString gives an empty string. name and
@@ -131,9 +130,8 @@ namespace PelviVan.Store
             {
                 SQLiteConnection con = StoreManager.GetDbConnection();
 
-                // REPLACE rewrites the whole row, so the logon column of an existing user goes
-                // back to NULL.
-                using (SQLiteCommand cmd = new SQLiteCommand($"INSERT OR REPLACE INTO {_adAgent.GetTableName()}(name, md5) VALUES (@name, @md5)", con))
+                // Only md5 is updated on a known name, so the logon cached by Authenticate stays.
+                using (SQLiteCommand cmd = new SQLiteCommand($"INSERT INTO {_adAgent.GetTableName()}(name, md5) VALUES (@name, @md5) ON CONFLICT(name) DO UPDATE SET md5=excluded.md5", con))
                 {
                     cmd.Parameters.AddWithValue("@name", name);
                     cmd.Parameters.AddWithValue("@md5", user.md5);

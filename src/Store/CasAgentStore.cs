@@ -62,7 +62,7 @@ namespace PelviVan.Store
                 // a string, e.g. "3".
                 using (var cmd = new SQLiteCommand($"SELECT count(*) as cnt FROM {_casAgent.GetTableName()}", con))
                 {
-                    var statusReader = cmd.ExecuteReader();
+                    using (var statusReader = cmd.ExecuteReader())
                     if (statusReader.HasRows)
                     {
                         statusReader.Read();
@@ -104,8 +104,7 @@ namespace PelviVan.Store
                 SQLiteConnection con = StoreManager.GetDbConnection();
                 using (var cmd = new SQLiteCommand($"SELECT * FROM {_casAgent.GetTableName()}", con))
                 {
-                    SQLiteDataReader reader = cmd.ExecuteReader();
-
+                    using (SQLiteDataReader reader = cmd.ExecuteReader())
                     while (reader.Read())
                     {
                         messages.Add((string)reader["uuid"], (string)reader["request"]);

@@ -23,7 +23,10 @@ namespace PelviVan.Store
             lock (Lock)
             {
                 SQLiteConnection con = StoreManager.GetDbConnection();
-                new SQLiteCommand("CREATE TABLE IF NOT EXISTS settings (name text unique, value text)", con).ExecuteNonQuery();
+                using (var cmd = new SQLiteCommand("CREATE TABLE IF NOT EXISTS settings (name text unique, value text)", con))
+                {
+                    cmd.ExecuteNonQuery();
+                }
             }
         }
 
@@ -36,10 +39,9 @@ namespace PelviVan.Store
                 using (SQLiteCommand cmd = new SQLiteCommand("SELECT value FROM settings WHERE name=@name", con))
                 {
                     cmd.Parameters.AddWithValue("@name", name);
-                    SQLiteDataReader reader = cmd.ExecuteReader();
-
                     // name is unique, so at most one row comes back. Otherwise the default is
                     // returned.
+                    using (SQLiteDataReader reader = cmd.ExecuteReader())
                     if (reader.HasRows)
                     {
                         while (reader.Read())

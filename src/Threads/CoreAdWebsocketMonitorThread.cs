@@ -17,6 +17,8 @@ namespace PelviVan.Threads
 
         public override void Run() {
             do {
+                // StopExecution takes the same lock, so it sees every thread this pass starts.
+                lock (Threads)
                 foreach (var adAgent in Common.AdAgents.Values) {
                     // Only a missing or dead thread is recreated, so each agent has at most one
                     // live connection thread.
@@ -41,6 +43,7 @@ namespace PelviVan.Threads
             Stop.Set();
 
             // Loops through all running Ad threads
+            lock (Threads)
             foreach (var thread in Threads) {
                 thread.Value.StopExecution();
             }

@@ -18,6 +18,8 @@ namespace PelviVan.Threads
 
         public override void Run() {
             do {
+                // StopExecution takes the same lock, so it sees every thread this pass starts.
+                lock (Threads)
                 foreach (var casAgent in Common.CasAgents.Values) {
                     try {
                         // A live connection thread is kept, and each 10 second pass starts another
@@ -46,6 +48,7 @@ namespace PelviVan.Threads
             Stop.Set();
 
             // Loops through all running CAS threads
+            lock (Threads)
             foreach (var thread in Threads) {
                 thread.Value.StopExecution();
             }

@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Web;
@@ -131,7 +132,7 @@ namespace PelviVan.Threads.Websockets
             Dictionary<string, object> update = new Dictionary<string, object>();
             update.Add("MessageID", message.Data["message_id"]);
             update.Add("DeliveryStatus", "Sent");
-            update.Add("DeliveredTimestamp", DateTime.Now.ToString("MM/dd/yyyy"));
+            update.Add("DeliveredTimestamp", DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture));
             update.Add("DeliveredStatusMessage", "Message delivered to device.");
             update.Add("isDelivered", true);
 
@@ -149,7 +150,7 @@ namespace PelviVan.Threads.Websockets
             update.Add("MailboxAddress", mailbox);
             update.Add("Folder", "Inbox");
             update.Add("IsRead", true);
-            update.Add("ReadTimestamp", DateTime.Now.ToString("MM/dd/yyyy"));
+            update.Add("ReadTimestamp", DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture));
             update.Add("IsDeleted", false);
             update.Add("DeletedTimestamp", null);
             update.Add("StatusMessage", "Message read.");
