@@ -206,10 +206,10 @@ namespace PelviVan.Base
                     valid = pc.ValidateCredentials(userLogon, password, ContextOptions.Negotiate);
                     if (!valid)
                     {
-                        var de = UserPrincipal.FindByIdentity(pc, IdentityType.DistinguishedName, username);
+                        var principal = UserPrincipal.FindByIdentity(pc, IdentityType.DistinguishedName, username);
                         // A DN missing from the directory keeps the cached logon, so the attempt
                         // simply fails.
-                        currentLogon = de?.UserPrincipalName ?? de?.SamAccountName ?? userLogon;
+                        currentLogon = principal?.UserPrincipalName ?? principal?.SamAccountName ?? userLogon;
                         if (!userLogon.Equals(currentLogon))
                         {
                             _agentStore.UpdateUserLogon(username, currentLogon);
@@ -251,13 +251,13 @@ namespace PelviVan.Base
 
             password = password ?? LdapPassword ?? "";
 
-            var credentialsData = AttemptLogin(Config["username"], password);
+            var credentialsValid = AttemptLogin(Config["username"], password);
             Common.Logger.Log("Credentials validation request.", LogLevel.Info, new Dictionary<string, string>
             {
                 {"Token", Token},
-                {"status", credentialsData.ToString()}
+                {"status", credentialsValid.ToString()}
             });
-            return credentialsData;
+            return credentialsValid;
         }
 
         /// <summary>
@@ -586,12 +586,12 @@ namespace PelviVan.Base
                 // get mapped local fields
                 string[] fieldsMapping = ((List<dynamic>)Config["identity_provider"]["mappings"]).Select(value => (string)value["local_field"]).ToArray();
                 // get relevant users from ad
-                var dict = GetAdUsers(((List<dynamic>)Config["identity_provider"]["permission_groups"]).Select(v => (Dictionary<string, dynamic>)v).ToList());
+                var users = GetAdUsers(((List<dynamic>)Config["identity_provider"]["permission_groups"]).Select(v => (Dictionary<string, dynamic>)v).ToList());
 
-                dict = GetDepartments(dict, ((List<dynamic>)Config["identity_provider"]["departments"]).Select(v => (Dictionary<string, dynamic>)v).ToList());
+                users = GetDepartments(users, ((List<dynamic>)Config["identity_provider"]["departments"]).Select(v => (Dictionary<string, dynamic>)v).ToList());
 
                 // update md5 for users
-                foreach (var userPair in dict)
+                foreach (var userPair in users)
                 {
                     // Hashes must be set before DiffUsers compares them with the stored md5
                     // values.
@@ -599,7 +599,7 @@ namespace PelviVan.Base
                 }
                 // compare users between ldap and the local store, send changes
                 // DiffUsers returns the users that failed to update
-                var diffReport = DiffUsers(dict);
+                var diffReport = DiffUsers(users);
                 var failed = diffReport.Item3;
                 // log failed users
                 if (failed.Count > 0)
@@ -610,7 +610,7 @@ namespace PelviVan.Base
                         // Full field values are written only in forced or debug mode. Otherwise
                         // just the DNs are logged.
                         failedReport = (Force || FullLogging)
-                        ? dict.Where(i => failed.Contains(i.Key))
+                        ? users.Where(i => failed.Contains(i.Key))
                               .Select(i => string.Join(";", i.Value.entry.Select(x => (x.Key + "=" + x.Value))))
                         : failed;
                     }

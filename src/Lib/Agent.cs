@@ -36,8 +36,8 @@ namespace PelviVan.Lib
             {
                 string[] sp = value.Split(new[] { "://" }, StringSplitOptions.None);
                 sp = sp.Last().Split(new[] { "/" }, StringSplitOptions.None);
-                string schema = Common.Debug && sp.First().Contains(":") ? "http" : "https";
-                _daldatorUrl = $"{schema}://{sp.First()}";
+                string scheme = Common.Debug && sp.First().Contains(":") ? "http" : "https";
+                _daldatorUrl = $"{scheme}://{sp.First()}";
             }
         }
 
@@ -95,11 +95,11 @@ namespace PelviVan.Lib
 
         public string WebsocketHost()
         {
-            string thqHost = DaldatorUrl.Substring(4, DaldatorUrl.Length - 4).Replace(":8000", ":8888");
-            string[] thqHostParts = thqHost.Split(new[] { "://" }, StringSplitOptions.None);
-            string[] subparts = thqHostParts[1].Split('.');
+            string socketUrl = DaldatorUrl.Substring(4, DaldatorUrl.Length - 4).Replace(":8000", ":8888");
+            string[] socketUrlParts = socketUrl.Split(new[] { "://" }, StringSplitOptions.None);
+            string[] subparts = socketUrlParts[1].Split('.');
             string host = string.Join(".", subparts.SkipWhile(v => v == subparts[0]));
-            return $"ws{thqHostParts[0]}://auth.{host}";
+            return $"ws{socketUrlParts[0]}://auth.{host}";
         }
 
         public Dictionary<string, dynamic> GetConfig()
