@@ -419,8 +419,7 @@ namespace PelviVan.Base
                 var jsonResp = responseReader.ReadToEnd();
                 if (JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(jsonResp)["status"])
                 {
-                    var chunks = MoreEnumerable.Batch(toDelete, 50);
-                    foreach (var chunk in chunks)
+                    foreach (var chunk in toDelete.Batch(50))
                     {
                         var users = chunk.ToList();
                         try

@@ -67,8 +67,7 @@ namespace PelviVan.Lib
                     using (var responseReader = new StreamReader(responseStream))
                     return responseReader.ReadToEnd();
                 }
-                var response =  client.UploadString(url, method, data);
-                return response;
+                return client.UploadString(url, method, data);
             }
             catch (Exception exception)
             {
@@ -95,7 +94,7 @@ namespace PelviVan.Lib
 
         public string WebsocketHost()
         {
-            string socketUrl = DaldatorUrl.Substring(4, DaldatorUrl.Length - 4).Replace(":8000", ":8888");
+            string socketUrl = DaldatorUrl.Substring(4).Replace(":8000", ":8888");
             string[] socketUrlParts = socketUrl.Split(new[] { "://" }, StringSplitOptions.None);
             string[] subparts = socketUrlParts[1].Split('.');
             string host = string.Join(".", subparts.SkipWhile(v => v == subparts[0]));

@@ -76,7 +76,7 @@ namespace PelviVan.Threads.Websockets
             Socket.Send(new Message("auth", new Dictionary<string, object>
             {
                 {"status", result},
-                {"username", (string)message.Data["username"]}
+                {"username", message.Data["username"]}
             }).Dump());
         }
 

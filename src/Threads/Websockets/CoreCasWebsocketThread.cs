@@ -114,7 +114,7 @@ namespace PelviVan.Threads.Websockets
         {
             try
             {
-                string result = _casAgent.CasRequest(url, data, method);
+                _casAgent.CasRequest(url, data, method);
                 return true;
             }
             catch(Exception e)
